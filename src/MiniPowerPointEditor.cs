@@ -295,7 +295,7 @@ namespace SoldaVik
             // An empty or cancelled topic returns before any request is sent.
             if (string.IsNullOrWhiteSpace(topic)) return;
 
-            string response = await OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Generate 5 concise PowerPoint slides about '{topic}'. Each slide should have a title and 2-3 bullet points.");
+            string response = await Gen_OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Generate 5 concise PowerPoint slides about '{topic}'. Each slide should have a title and 2-3 bullet points.");
             // Each non-empty line of the reply becomes its own slide, so a title and its bullet
             // points land on separate slides.
             var generated = response.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
@@ -339,7 +339,7 @@ namespace SoldaVik
             }
 
             string text = slides[currentSlideIndex];
-            string response = await OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Rewrite this PowerPoint slide text for clarity and impact:\n{text}");
+            string response = await Gen_OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Rewrite this PowerPoint slide text for clarity and impact:\n{text}");
 
             // The reply replaces the slide text in both the list and the editor, so a later
             // SaveCurrentSlide keeps it.

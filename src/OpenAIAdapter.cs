@@ -13,7 +13,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace SoldaVik
 {
-    public static class OpenAIAdapter
+    public static class Gen_OpenAIAdapter
     {
         public static async Task AskAIAboutPage(WebView2 webView)
         {
@@ -71,8 +71,8 @@ namespace SoldaVik
         {
             try
             {
-                string apiKey = Properties.Settings.Default.OpenAIKey;
-                string model = Properties.Settings.Default.OpenAIModel;
+                string apiKey = Gen_SecureStore.LoadKey();
+                string model = Gen_SecureStore.LoadModel();
 
                 if (string.IsNullOrWhiteSpace(apiKey))
                 {
@@ -99,7 +99,7 @@ namespace SoldaVik
                 string json = JsonSerializer.Serialize(body);
 
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await client.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await client.PostAsync(Gen_AISummarizer.OpenAIBaseUrl + "/chat/completions", content);
                 string result = await response.Content.ReadAsStringAsync();
 
                 if (!response.IsSuccessStatusCode)
