@@ -272,6 +272,9 @@ namespace SoldaVik
                 "suggest" => $"Suggest the next logical continuation of this content:\n{input}",
                 _ => input
             };
+
+            string reply = await Gen_OpenAIAdapter.CallOpenAIAsync("You are a helpful writing assistant.", prompt);
+            aiPanel.AppendText(reply);
         }
     }
 }

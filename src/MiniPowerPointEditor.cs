@@ -296,6 +296,8 @@ namespace SoldaVik
             if (string.IsNullOrWhiteSpace(topic)) return;
 
             string response = await Gen_OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Generate 5 concise PowerPoint slides about '{topic}'. Each slide should have a title and 2-3 bullet points.");
+            // An empty reply means the adapter already reported the failure; the deck stays.
+            if (string.IsNullOrWhiteSpace(response)) return;
             // Each non-empty line of the reply becomes its own slide, so a title and its bullet
             // points land on separate slides.
             var generated = response.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
@@ -315,7 +317,7 @@ namespace SoldaVik
             slideList.SelectedIndex = 0;
         }
 
-        private void SummarizeDeck()
+        private async void SummarizeDeck()
         {
             // Flushes the editor so the joined text includes unsaved edits.
             SaveCurrentSlide();
@@ -326,6 +328,9 @@ namespace SoldaVik
             }
 
             string allText = string.Join("\n", slides);
+            string summary = await Gen_OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Summarize this presentation:\n{allText}");
+            if (!string.IsNullOrWhiteSpace(summary))
+                MessageBox.Show(summary, "Briladex AI", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private async void RewriteSlide()
@@ -340,6 +345,7 @@ namespace SoldaVik
 
             string text = slides[currentSlideIndex];
             string response = await Gen_OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Rewrite this PowerPoint slide text for clarity and impact:\n{text}");
+            if (string.IsNullOrWhiteSpace(response)) return;
 
             // The reply replaces the slide text in both the list and the editor, so a later
             // SaveCurrentSlide keeps it.
