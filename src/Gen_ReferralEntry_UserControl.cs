@@ -192,13 +192,14 @@ namespace SoldaVik
 
         /// <summary>
         /// Appends one timestamped text line naming +100 credits for the referrer and +50 for the
-        /// referee; no stored balance is touched here.
+        /// referee, and awards the same points through WalletManager.
         /// </summary>
         private void AwardCredits(string referrerId, string refereeId)
         {
             string creditFile = Path.Combine(appDataPath, "credit_awards.log");
             string log = $"{DateTime.Now}: +100 credits to {referrerId}, +50 credits to {refereeId}{Environment.NewLine}";
             File.AppendAllText(creditFile, log);
+            WalletManager.AwardReferral(referrerId, refereeId);
         }
 
         private void UpdateStatus(string message, Color color)

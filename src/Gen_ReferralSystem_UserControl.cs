@@ -65,7 +65,7 @@ namespace SoldaVik
 
             referralDataFile = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "BriladexAI", "referrals.json");
+                "BriladexAI", "referral_data.json");
             Directory.CreateDirectory(Path.GetDirectoryName(referralDataFile)!);
 
             // ✅ Internal Tabs Structure

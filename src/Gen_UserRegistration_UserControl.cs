@@ -12,6 +12,9 @@ namespace SoldaVik
 {
     public class Gen_UserRegistration_UserControl : UserControl
     {
+        // The licence backend's base address, a setting so that a run can point it at this machine.
+        private static readonly string licenseServerUrl = (Environment.GetEnvironmentVariable("LICENSE_SERVER_URL") ?? "http://licensing-backend.example/briladex/backend/final").TrimEnd('/');
+
         private string appDataPath;
         private string configFilePath;
         private string installationId;
@@ -155,7 +158,7 @@ namespace SoldaVik
                     new KeyValuePair<string, string>("installation_id", installationId)
                 });
 
-                var response = await client.PostAsync("http://licensing-backend.example/briladex/backend/final/registeruser.php", data);
+                var response = await client.PostAsync(licenseServerUrl + "/registeruser.php", data);
 
                 var result = await response.Content.ReadAsStringAsync();
                 MessageBox.Show(result);
@@ -195,7 +198,7 @@ namespace SoldaVik
                     new KeyValuePair<string, string>("license_id", token)
                 });
 
-                var response = await client.PostAsync("http://licensing-backend.example/briladex/backend/final/verifylicense.php", data);
+                var response = await client.PostAsync(licenseServerUrl + "/verifylicense.php", data);
                 var result = await response.Content.ReadAsStringAsync();
                 MessageBox.Show(result);
 
@@ -212,7 +215,7 @@ namespace SoldaVik
                         new KeyValuePair<string, string>("email", emailBox.Text.Trim())
                     });
 
-                    var walletResponse = await client.PostAsync("http://licensing-backend.example/briladex/backend/final/create_wallet.php", walletData);
+                    var walletResponse = await client.PostAsync(licenseServerUrl + "/create_wallet.php", walletData);
                     var walletResult = await walletResponse.Content.ReadAsStringAsync();
                     MessageBox.Show(walletResult);
                 }
