@@ -110,7 +110,7 @@ namespace SoldaVik
             string result = await Gen_AISummarizer.TestKey(key, model);
             
             lblStatus.Text = result;
-            lblStatus.ForeColor = result.StartsWith("✅") ? Color.ForestGreen : Color.Red;
+            lblStatus.ForeColor = result.StartsWith("✅", StringComparison.Ordinal) ? Color.ForestGreen : Color.Red;
             btnTest.Enabled = true;
             btnSave.Enabled = true;
         }
