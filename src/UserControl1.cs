@@ -44,14 +44,16 @@ public class UserControl1 : UserControl
         this.url = url;
         this.toolStripStatusLabel1.Text = "Loading :" + url;
         this.Refresh();
+        // Both references are kept before navigating: under Mono a quick page can complete while
+        // the tab is being added below, and the completed handler renames this tab.
+        TabPage newTab = new TabPage(url);
+        this.tabControl = tabControl;
+        this.tabPage = newTab;
         this.webView21.EnsureCoreWebView2Async(null);
         this.webView21.Source= new Uri(url);
-        TabPage newTab = new TabPage(url);
         newTab.Controls.Add(this);
         tabControl.Controls.Add(newTab);
         tabControl.SelectedTab = newTab;
-        this.tabControl = tabControl;
-        this.tabPage = newTab;
         this.toolStripStatusLabel1.Text= "Load completed :" + url;
 
     }
