@@ -31,7 +31,7 @@ namespace SoldaVik
 
         public static Task ChatWithPageAsync(string question, string pageText, Action<string> onChunk)
         {
-            string prompt = $"Answer the question using only this webpage text.\n\nQuestion: {question}\n\nWebpage Text:\n{pageText}";
+            string prompt = $"{question}\n\nAnswer the question above using only this webpage text:\n{pageText}";
             return CollectAsync(Stream(prompt, Gen_SecureStore.LoadProvider().Contains("Ollama")), onChunk);
         }
 
@@ -47,7 +47,7 @@ namespace SoldaVik
             if (string.IsNullOrWhiteSpace(key))
             {
                 string reply = await CollectAsync(StreamAsync("Reply with OK.", true, null, model), null);
-                return reply.StartsWith("❌") ? reply : $"✅ Ollama answered with {model}.";
+                return reply.StartsWith("❌", StringComparison.Ordinal) ? reply : $"✅ Ollama answered with {model}.";
             }
             try
             {

@@ -107,7 +107,7 @@ namespace Microsoft.Web.WebView2.WinForms
         /// </summary>
         private async void Navigate(Uri uri)
         {
-            EnsureCoreWebView2Async();
+            _ = EnsureCoreWebView2Async();
             int id = ++navigationId;
             ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs());
             bool ok = true;
