@@ -218,7 +218,7 @@ namespace SoldaVik
                         new XElement(ns + "sldIdLst",
                             slides.Select((s, i) => new XElement(ns + "sldId",
                                 new XAttribute("id", 256 + i),
-                                new XAttribute("r:id", "rId" + (i + 1)))))));
+                                new XAttribute(XNamespace.Get("http://schemas.openxmlformats.org/officeDocument/2006/relationships") + "id", "rId" + (i + 1)))))));
                 using (StreamWriter w = new StreamWriter(part.GetStream()))
                     doc.Save(w);
 
