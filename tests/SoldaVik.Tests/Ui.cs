@@ -73,6 +73,7 @@ namespace SoldaVik.Tests
                 try
                 {
                     await body();
+                    await Until(() => !Application.OpenForms.Cast<Form>().Any(f => f.Modal && f.Visible), "the dialogs to close");
                     result.SetResult(true);
                 }
                 catch (Exception ex) { result.SetException(ex); }
@@ -119,7 +120,7 @@ namespace SoldaVik.Tests
             All(root).OfType<Button>().OrderBy(b => b.Text == text ? 0 : 1).First(b => b.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
 
         public static ToolStripButton Tool(Control root, string text) =>
-            All(root).OfType<ToolStrip>().SelectMany(s => s.Items.OfType<ToolStripButton>()).First(b => b.Text.Contains(text));
+            All(root).OfType<ToolStrip>().SelectMany(s => s.Items.OfType<ToolStripButton>()).OrderBy(b => b.Text == text ? 0 : 1).First(b => b.Text.Contains(text));
 
         public static string Page(string title, string body)
         {
@@ -145,7 +146,9 @@ namespace SoldaVik.Tests
                 done.Add(form);
                 texts.Add(form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) as string
                     ?? string.Join("\n", new[] { form.Text }.Concat(All(form).OfType<Label>().Select(l => l.Text))));
-                queue.Dequeue()(form);
+                // Posted, so that a dialog opened by this answer is answered by a later tick.
+                var answer = queue.Dequeue();
+                form.BeginInvoke(new Action(() => answer(form)));
                 if (queue.Count == 0) timer.Stop();
             };
             timer.Start();
