@@ -73,7 +73,7 @@ namespace SoldaVik.Tests
                 try
                 {
                     await body();
-                    await Until(() => !Application.OpenForms.Cast<Form>().Any(f => f.Modal && f.Visible), "the dialogs to close");
+                    await Until(() => !Application.OpenForms.Cast<Form>().Any(f => f.Modal && f.Visible), "the dialogs to close: " + string.Join(", ", Application.OpenForms.Cast<Form>().Where(f => f.Modal).Select(f => f.GetType().Name + " " + f.Text)));
                     result.SetResult(true);
                 }
                 catch (Exception ex) { result.SetException(ex); }
@@ -131,25 +131,38 @@ namespace SoldaVik.Tests
 
         /// <summary>
         /// Answers the next modal dialogs in order, one action each, and returns each dialog's
-        /// text (a message box's message, else its title and labels) as it was answered.
+        /// text (a message box's message, else its title and labels) as it was answered. Mono
+        /// can run an answer while ShowDialog is still setting up, and then drops it, so an
+        /// answer is repeated while its dialog stays on top.
         /// </summary>
         public static List<string> Answer(params Action<Form>[] answers)
         {
             var texts = new List<string>();
             var queue = new Queue<Action<Form>>(answers);
-            var done = new HashSet<Form>();
+            var answered = new Dictionary<Form, (Action<Form> Answer, Stopwatch Since)>();
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !done.Contains(f));
-                if (form == null) return;
-                done.Add(form);
-                texts.Add(form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) as string
-                    ?? string.Join("\n", new[] { form.Text }.Concat(All(form).OfType<Label>().Select(l => l.Text))));
+                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+                if (form == null)
+                {
+                    if (queue.Count == 0) timer.Stop();
+                    return;
+                }
+                if (answered.TryGetValue(form, out var last))
+                {
+                    if (last.Since.ElapsedMilliseconds < 500) return;
+                    last.Since.Restart();
+                }
+                else if (queue.Count > 0)
+                {
+                    texts.Add(form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) as string
+                        ?? string.Join("\n", new[] { form.Text }.Concat(All(form).OfType<Label>().Select(l => l.Text))));
+                    answered[form] = last = (queue.Dequeue(), Stopwatch.StartNew());
+                }
+                else return;
                 // Posted, so that a dialog opened by this answer is answered by a later tick.
-                var answer = queue.Dequeue();
-                form.BeginInvoke(new Action(() => answer(form)));
-                if (queue.Count == 0) timer.Stop();
+                form.BeginInvoke(new Action(() => last.Answer(form)));
             };
             timer.Start();
             return texts;
