@@ -98,6 +98,13 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.FromResult(JsonSerializer.Serialize(value, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         }
 
+        /// <summary>Mono's TextBox can take back its first height when shown, so the fill is laid out again.</summary>
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            PerformLayout();
+        }
+
         public void BeginInit() { }
         public void EndInit() { }
 

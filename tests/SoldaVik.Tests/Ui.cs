@@ -21,10 +21,13 @@ namespace System.Runtime.CompilerServices
 
 namespace SoldaVik.Tests
 {
-    internal static class Ui
+    /// <summary>
+    /// Kept apart from Ui, so that loading the module starts no UI thread: that thread would
+    /// wait for the module's initializer while the initializer waited for it.
+    /// </summary>
+    internal static class TestFolder
     {
         public static readonly string Temp = Path.Combine(Path.GetTempPath(), "soldavik-tests-" + Guid.NewGuid().ToString("N"));
-        public static string AppData => Path.Combine(Temp, "BriladexAI");
 
         [ModuleInitializer]
         internal static void Init()
@@ -32,6 +35,12 @@ namespace SoldaVik.Tests
             Directory.CreateDirectory(Temp);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Temp);
         }
+    }
+
+    internal static class Ui
+    {
+        public static string Temp => TestFolder.Temp;
+        public static string AppData => Path.Combine(Temp, "BriladexAI");
 
         /// <summary>Saves the stand-in key and picks OpenAI, as the settings form and sidebar do.</summary>
         public static void UseOpenAI()
