@@ -149,13 +149,17 @@ namespace SoldaVik.Tests
         });
 
         [Fact]
-        public void Sidebar_StreamsSummaryAndAnswers_WithTheSavedProvider() => Ui.Run(async () =>
+        public void Sidebar_StreamsFromTheSelectedTabsPage_WithTheSavedProvider() => Ui.Run(async () =>
         {
             Ui.UseOpenAI();
-            var tabs = Ui.Tabs();
-            var tab = await OpenPage(tabs, "Tides", "<p>Tides follow the moon.</p>");
-            var sidebar = new Gen_AISidebar(tab.WebView);
-            tabs.FindForm().Controls.Add(sidebar);
+            var form = new Form1();
+            form.Show();
+            var tabs = Ui.All(form).OfType<TabControl>().First();
+            ((UserControl1)tabs.TabPages[0].Controls[0]).WebView.Source = new Uri(Ui.Page("Moon", "<p>The moon orbits Earth.</p>"));
+            MenuItem(form, "New Tab").PerformClick();
+            ((UserControl1)tabs.SelectedTab.Controls[0]).WebView.Source = new Uri(Ui.Page("Tides", "<p>Tides follow the moon.</p>"));
+            await Ui.Until(() => tabs.TabPages[0].Text == "Moon" && tabs.TabPages[1].Text == "Tides", "both pages");
+            var sidebar = Ui.All(form).OfType<Gen_AISidebar>().Single();
             var output = Ui.Get<RichTextBox>(sidebar, "txtAIOutput");
             var status = Ui.Get<Label>(sidebar, "lblStatus");
 
@@ -171,6 +175,7 @@ namespace SoldaVik.Tests
             await Ui.Until(() => status.Text == "✅ Answer ready.", "the answer");
             Assert.Contains("🤖 AI: Stand-in model reply", output.Text);
             Assert.Contains("Begins: What pulls them?", output.Text);
+            Assert.DoesNotContain("❌", output.Text, StringComparison.Ordinal);
         });
 
         [Fact]
