@@ -21,6 +21,19 @@ namespace SoldaVik.Tests
 
         static string Status(UserControl1 tab) => Ui.Get<ToolStripStatusLabel>(tab, "toolStripStatusLabel1").Text;
 
+        /// <summary>The main window with a Moon page in its first tab and a second page opened through File > New Tab.</summary>
+        static async Task<(Form1, TabControl)> MainWindowWithTwoPages(string title, string body)
+        {
+            var form = new Form1();
+            form.Show();
+            var tabs = Ui.All(form).OfType<TabControl>().First();
+            ((UserControl1)tabs.TabPages[0].Controls[0]).WebView.Source = new Uri(Ui.Page("Moon", "<p>The moon orbits Earth.</p>"));
+            MenuItem(form, "New Tab").PerformClick();
+            ((UserControl1)tabs.SelectedTab.Controls[0]).WebView.Source = new Uri(Ui.Page(title, body));
+            await Ui.Until(() => tabs.TabPages[0].Text == "Moon" && tabs.TabPages[1].Text == title, "both pages");
+            return (form, tabs);
+        }
+
         [Fact]
         public void MainWindow_OpensOneBrowserTabAndTheSidebar_AndItsMenusOpenEveryJob() => Ui.Run(async () =>
         {
@@ -124,14 +137,8 @@ namespace SoldaVik.Tests
         public void AIMenu_SummarizesExplainsAsksAndComparesOpenPages() => Ui.Run(async () =>
         {
             Ui.UseOpenAI();
-            var form = new Form1();
-            form.Show();
-            var tabs = Ui.All(form).OfType<TabControl>().First();
+            var (form, tabs) = await MainWindowWithTwoPages("Sun", "<p>The sun is a star.</p>");
             var first = (UserControl1)tabs.TabPages[0].Controls[0];
-            first.WebView.Source = new Uri(Ui.Page("Moon", "<p>The moon orbits Earth.</p>"));
-            MenuItem(form, "New Tab").PerformClick();
-            ((UserControl1)tabs.SelectedTab.Controls[0]).WebView.Source = new Uri(Ui.Page("Sun", "<p>The sun is a star.</p>"));
-            await Ui.Until(() => tabs.TabPages[0].Text == "Moon" && tabs.TabPages[1].Text == "Sun", "both pages");
             tabs.SelectedIndex = 0;
             ((TextBox)first.WebView.Controls[0]).Select(4, 4);
 
@@ -152,13 +159,7 @@ namespace SoldaVik.Tests
         public void Sidebar_StreamsFromTheSelectedTabsPage_WithTheSavedProvider() => Ui.Run(async () =>
         {
             Ui.UseOpenAI();
-            var form = new Form1();
-            form.Show();
-            var tabs = Ui.All(form).OfType<TabControl>().First();
-            ((UserControl1)tabs.TabPages[0].Controls[0]).WebView.Source = new Uri(Ui.Page("Moon", "<p>The moon orbits Earth.</p>"));
-            MenuItem(form, "New Tab").PerformClick();
-            ((UserControl1)tabs.SelectedTab.Controls[0]).WebView.Source = new Uri(Ui.Page("Tides", "<p>Tides follow the moon.</p>"));
-            await Ui.Until(() => tabs.TabPages[0].Text == "Moon" && tabs.TabPages[1].Text == "Tides", "both pages");
+            var (form, _) = await MainWindowWithTwoPages("Tides", "<p>Tides follow the moon.</p>");
             var sidebar = Ui.All(form).OfType<Gen_AISidebar>().Single();
             var output = Ui.Get<RichTextBox>(sidebar, "txtAIOutput");
             var status = Ui.Get<Label>(sidebar, "lblStatus");
