@@ -93,10 +93,10 @@ namespace SoldaVik
             actions.Controls.AddRange(new Control[] { btnAddPoints, btnTransfer, btnRedeem, btnRefresh });
             actions.Padding = new Padding(6, 4, 0, 0);
 
-            header.Controls.Add(lblBalance);
             header.Controls.Add(lblUserId);
             header.Controls.Add(lblTitle);
             header.Controls.Add(actions);
+            header.Controls.Add(lblBalance);
 
             // Ledger grid
             dgvLedger = new DataGridView

@@ -27,8 +27,8 @@ namespace SoldaVik
         }
 
         /// <summary>
-        /// The saved model is matched case-insensitively as a substring of each entry, and the
-        /// first hit wins. A saved llama3.1 selects the fifth entry. No match, or no saved model,
+        /// The saved model is matched case-insensitively against each entry's name without its
+        /// bracketed tag. A saved llama3.1 selects the fifth entry. No match, or no saved model,
         /// selects the first entry.
         /// </summary>
         private void InitializeComponent()
@@ -66,7 +66,7 @@ namespace SoldaVik
                 int index = -1;
                 for (int i = 0; i < cmbModel.Items.Count; i++)
                 {
-                    if (cmbModel.Items[i].ToString().ToLower().Contains(currentModel.ToLower())) { index = i; break; }
+                    if (string.Equals(ExtractModelName(cmbModel.Items[i].ToString()), currentModel, StringComparison.OrdinalIgnoreCase)) { index = i; break; }
                 }
                 cmbModel.SelectedIndex = index >= 0 ? index : 0;
             }

@@ -86,7 +86,7 @@ namespace SoldaVik
                 foreach (DataGridViewRow row in grid.Rows)
                     foreach (DataGridViewCell cell in row.Cells)
                     {
-                        cell.Value = "";
+                        cell.Value = null;
                         cell.Tag = null;
                     }
             };

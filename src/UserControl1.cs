@@ -81,6 +81,7 @@ public class UserControl1 : UserControl
     /// </summary>
     private void Button_Close_Button_Click(object sender, EventArgs e)
     {
+        tabControl.Focus();
         tabControl.Controls.Remove(tabPage);
     }
     private void BUTTON_ZOOM_PLUS_Click(object sender, EventArgs e)

@@ -130,7 +130,7 @@ namespace Microsoft.Web.WebView2.WinForms
             }
             if (id != navigationId) return;
             Match title = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            DocumentTitle = title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : "";
+            DocumentTitle = (title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : "") is { Length: > 0 } text ? text : uri.ToString();
             textBox.Text = HtmlToText(html).Replace("\n", "\r\n");
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok));
         }

@@ -30,7 +30,9 @@ namespace SoldaVik.Tests
             foreach (var button in new[] { "Add Points", "Transfer", "Redeem", "Redeem" }) Ui.Button(wallet, button).PerformClick();
 
             Assert.Equal(new[] { "✅ Points added.", "✅ Transfer completed.", "Insufficient points.", "✅ Redeem successful." }, boxes.Where((_, i) => i % 2 == 1));
-            Assert.Equal("Balance: 50", Ui.Get<Label>(wallet, "lblBalance").Text);
+            var balance = Ui.Get<Label>(wallet, "lblBalance");
+            Assert.Equal("Balance: 50", balance.Text);
+            Assert.True(balance.Height > 0);
             var ledger = Ui.Get<DataGridView>(wallet, "dgvLedger").Rows.Cast<DataGridViewRow>();
             Assert.Equal(new[] { "-20 50", "-30 70", "100 100" }, ledger.Select(r => r.Cells["Points"].Value + " " + r.Cells["Balance"].Value));
             Assert.Equal("Earned (30d): 100", Ui.Get<Label>(wallet, "lblEarnedTotal").Text);

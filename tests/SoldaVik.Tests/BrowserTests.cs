@@ -88,7 +88,9 @@ namespace SoldaVik.Tests
             Ui.Button(tab, "-").PerformClick();
             Assert.Equal(0.99, tab.WebView.ZoomFactor, 6);
 
-            Ui.Button(tab, "X").PerformClick();
+            var close = Ui.Button(tab, "X");
+            close.Focus();
+            close.PerformClick();
             Assert.Empty(tabs.TabPages);
         });
 
@@ -216,9 +218,9 @@ namespace SoldaVik.Tests
         });
 
         [Fact]
-        public void SettingsForm_SelectsTheFirstModelHoldingTheSavedName_ElseTheFirst() => Ui.Run(async () =>
+        public void SettingsForm_SelectsTheModelNamedAsSaved_ElseTheFirst() => Ui.Run(async () =>
         {
-            foreach (var (saved, index) in new[] { ("LLAMA3.1", 4), ("gpt-4o", 0), ("claude", 0) })
+            foreach (var (saved, index) in new[] { ("LLAMA3.1", 4), ("gpt-4o", 1), ("claude", 0) })
             {
                 Gen_SecureStore.SaveModel(saved);
                 Assert.Equal(index, Ui.Get<ComboBox>(new Gen_AISettingsForm(), "cmbModel").SelectedIndex);

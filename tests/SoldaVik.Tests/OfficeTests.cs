@@ -69,7 +69,10 @@ namespace SoldaVik.Tests
             Ui.Answer(Ui.FileName(path), Ui.Ok);
             Ui.Tool(sheet, "Save").PerformClick();
             Ui.Tool(sheet, "Clear").PerformClick();
-            Assert.All(grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).SelectMany(r => r.Cells.Cast<DataGridViewCell>()), c => Assert.True(c.Value as string == "" && c.Tag == null));
+            Assert.All(grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).SelectMany(r => r.Cells.Cast<DataGridViewCell>()), c => Assert.True(string.IsNullOrEmpty(c.Value as string) && c.Tag == null));
+            Type(grid, "A1", "3");
+            Type(grid, "D1", "=A1+E1");
+            Assert.Equal("3", Cell(grid, "D1"));
             Ui.Answer(Ui.FileName(path));
             Ui.Tool(sheet, "Open").PerformClick();
             Assert.Equal("18", Cell(grid, "C1"));
