@@ -126,7 +126,7 @@ namespace Microsoft.Web.WebView2.WinForms
             catch (Exception ex)
             {
                 ok = false;
-                html = "<title></title>Could not load " + uri + ": " + (ex.InnerException ?? ex).Message;
+                html = "Could not load " + uri + ": " + (ex.InnerException ?? ex).Message;
             }
             if (id != navigationId) return;
             Match title = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
