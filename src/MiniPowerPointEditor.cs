@@ -211,6 +211,7 @@ namespace SoldaVik
 
                 XNamespace ns = "http://schemas.openxmlformats.org/presentationml/2006/main";
                 XNamespace ds = "http://schemas.openxmlformats.org/drawingml/2006/main";
+                XNamespace rs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
                 // Each sldId gets id 256 + i and relationship id "rId" + (i + 1), the same id
                 // given below to the link to slide i + 1; three slides give 256–258 and rId1–rId3.
                 XDocument doc = new XDocument(
@@ -218,7 +219,7 @@ namespace SoldaVik
                         new XElement(ns + "sldIdLst",
                             slides.Select((s, i) => new XElement(ns + "sldId",
                                 new XAttribute("id", 256 + i),
-                                new XAttribute(XNamespace.Get("http://schemas.openxmlformats.org/officeDocument/2006/relationships") + "id", "rId" + (i + 1)))))));
+                                new XAttribute(rs + "id", "rId" + (i + 1)))))));
                 using (StreamWriter w = new StreamWriter(part.GetStream()))
                     doc.Save(w);
 
