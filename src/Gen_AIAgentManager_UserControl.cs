@@ -29,8 +29,8 @@ namespace SoldaVik
 
         /// <summary>
         /// These lists are the data that gets saved, and the ListViews only show copies of Name and
-        /// Role or Pattern. Teams are found again by matching the row's Name text with
-        /// FirstOrDefault, so duplicate names resolve to the earliest match.
+        /// Role or Pattern. Teams are found again by the selected row's index, which matches their
+        /// place in the list, so two teams that share a name stay apart.
         /// </summary>
         private List<AIAgent> agents = new List<AIAgent>();
         private List<AgentTeam> teams = new List<AgentTeam>();
@@ -188,7 +188,7 @@ namespace SoldaVik
         {
             // The agent is created only when the dialog returns OK, which happens only through the
             // Create button. Closing the window leaves the lists unchanged.
-            var f = new Form
+            using var f = new Form
             {
                 Text = "New AI Agent",
                 Size = new Size(300, 250),
@@ -226,7 +226,7 @@ namespace SoldaVik
                 return;
             }
 
-            var f = new Form
+            using var f = new Form
             {
                 Text = "New Team",
                 Size = new Size(300, 250),
@@ -266,10 +266,10 @@ namespace SoldaVik
                 return;
             }
 
-            // The first column holds the team name, which is the only key used to find the
-            // AgentTeam below.
+            // The first column holds the team name, shown in the dialog's title; the row's index
+            // finds the AgentTeam below.
             var teamName = teamListView.SelectedItems[0].Text;
-            var f = new Form
+            using var f = new Form
             {
                 Text = "Assign Pattern to " + teamName,
                 Size = new Size(300, 200),
@@ -289,7 +289,7 @@ namespace SoldaVik
 
             if (f.ShowDialog() == DialogResult.OK)
             {
-                var team = teams.FirstOrDefault(t => t.Name == teamName);
+                var team = teams[teamListView.SelectedIndices[0]];
                 if (team != null)
                 {
                     team.Pattern = combo.SelectedItem.ToString();
@@ -307,9 +307,11 @@ namespace SoldaVik
             // A blank or whitespace-only command returns at once and leaves the box untouched.
             var command = commandBox.Text.Trim();
             if (string.IsNullOrEmpty(command)) return;
+            // Cleared before the reply streams, so what is typed in the meantime stays.
+            commandBox.Clear();
 
             // A selected agent takes precedence over a selected team. If neither is selected,
-            // nothing is sent, but the box is still cleared below.
+            // nothing is sent, but the box has still been cleared.
             if (agentListView.SelectedItems.Count > 0)
             {
                 var agentName = agentListView.SelectedItems[0].Text;
@@ -322,7 +324,7 @@ namespace SoldaVik
             {
                 var teamName = teamListView.SelectedItems[0].Text;
                 AppendLog("💬 [Team " + teamName + "] ← " + command, Color.Orange);
-                var team = teams.FirstOrDefault(t => t.Name == teamName);
+                var team = teams[teamListView.SelectedIndices[0]];
                 if (team != null)
                 {
                     // For a Debate team with Scout and Quill and the command pricing, the prompt
@@ -331,10 +333,6 @@ namespace SoldaVik
                     await StreamAIResponseAsync(prompt, Color.LightGreen);
                 }
             }
-
-            // This runs only after streaming has finished, so anything typed in the meantime is
-            // cleared as well.
-            commandBox.Clear();
         }
 
         private async Task RunPatternAsync()
@@ -347,7 +345,7 @@ namespace SoldaVik
 
             // The pattern is not checked, so a team still marked Unassigned sends that word inside
             // the prompt.
-            var team = teams.FirstOrDefault(t => t.Name == teamListView.SelectedItems[0].Text);
+            var team = teams[teamListView.SelectedIndices[0]];
             if (team == null) return;
 
             AppendLog($"🚀 Running pattern '{team.Pattern}' for {team.Name}...", Color.Orange);

@@ -206,7 +206,10 @@ namespace SoldaVik
                     return;
                 }
 
-                bool ok = WalletManager.SpendPoints(currentUserId, pts, "Redeem: " + desc);
+                bool ok;
+                // A wallet file that cannot be read throws rather than be saved over.
+                try { ok = WalletManager.SpendPoints(currentUserId, pts, "Redeem: " + desc); }
+                catch (Exception ex) { MessageBox.Show("Wallet load error: " + ex.Message); return; }
                 if (ok)
                 {
                     MessageBox.Show("✅ Redeem successful.");
@@ -242,7 +245,9 @@ namespace SoldaVik
 
                 if (string.IsNullOrEmpty(to)) { MessageBox.Show("Enter recipient ID."); return; }
 
-                var ok = WalletManager.TransferPoints(currentUserId, to, amt, "P2P: " + note);
+                bool ok;
+                try { ok = WalletManager.TransferPoints(currentUserId, to, amt, "P2P: " + note); }
+                catch (Exception ex) { MessageBox.Show("Wallet load error: " + ex.Message); return; }
                 if (ok)
                 {
                     MessageBox.Show("✅ Transfer completed.");
@@ -273,7 +278,8 @@ namespace SoldaVik
                 var reason = reasonBox.Text.Trim();
                 var amt = (int)amtBox.Value;
                 if (string.IsNullOrEmpty(reason)) { MessageBox.Show("Enter reason for awarding points."); return; }
-                WalletManager.AwardPoints(currentUserId, amt, reason);
+                try { WalletManager.AwardPoints(currentUserId, amt, reason); }
+                catch (Exception ex) { MessageBox.Show("Wallet load error: " + ex.Message); return; }
                 MessageBox.Show("✅ Points added.");
                 form.Close();
                 LoadAndRenderWallet();
@@ -327,7 +333,7 @@ namespace SoldaVik
                 lblSpentTotal.Text = $"Spent (30d): {spent:N0}";
                 lblPending.Text = $"Available: {WalletManager.GetBalance(currentUserId):N0}";
 
-                analyticsPanel.Invalidate();
+                analyticsPanel.Invalidate(true);
             }
             catch (Exception ex)
             {

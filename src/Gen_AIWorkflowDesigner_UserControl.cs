@@ -1,10 +1,10 @@
 /*
  * Lists AI workflows on the left and shows the selected one's description and steps on the right.
  * The whole list lives in memory until Save All writes it as indented JSON to a file under the
- * user's roaming application data. Every action finds its workflow by matching the selected row's
- * first-column text against AIWorkflow.Name, so names act as keys and the first match wins when
- * names repeat. The list view and the workflows collection are kept parallel by hand, with each
- * add, delete and load updating both.
+ * user's roaming application data. Every action but Delete finds its workflow by matching the
+ * selected row's first-column text against AIWorkflow.Name, so names act as keys and the first
+ * match wins when names repeat; Delete goes by the row's index. The list view and the workflows
+ * collection are kept parallel by hand, with each add, delete and load updating both.
  */
 using System;
 using System.Collections.Generic;
@@ -222,7 +222,7 @@ namespace SoldaVik
             var flow = workflows.FirstOrDefault(w => w.Name == name);
             if (flow == null) return;
 
-            var form = new Form
+            using var form = new Form
             {
                 Text = "Add Step",
                 Size = new Size(300, 250),
@@ -274,14 +274,20 @@ namespace SoldaVik
             // changes, so reading it afterwards would target a different step.
             flow.Steps.RemoveAt(stepsListBox.SelectedIndex);
             stepsListBox.Items.RemoveAt(stepsListBox.SelectedIndex);
+            // The steps after it move up one place, so their Order and rows are numbered again.
+            for (int i = 0; i < flow.Steps.Count; i++)
+            {
+                flow.Steps[i].Order = i + 1;
+                stepsListBox.Items[i] = $"{flow.Steps[i].Order}. {flow.Steps[i].Agent}: {flow.Steps[i].Action}";
+            }
         }
 
         private void DeleteSelectedWorkflow()
         {
             if (workflowListView.SelectedItems.Count == 0) return;
-            string name = workflowListView.SelectedItems[0].Text;
-            // Removes every workflow whose name equals the selected row's text.
-            workflows.RemoveAll(w => w.Name == name);
+            // Rows and workflows are kept in the same order, so the selected row's index names the
+            // one workflow to remove, even when another shares its name.
+            workflows.RemoveAt(workflowListView.SelectedIndices[0]);
             workflowListView.Items.Remove(workflowListView.SelectedItems[0]);
             // No row is selected after the removal, so both detail panes are emptied.
             detailsBox.Clear();

@@ -205,7 +205,7 @@ namespace SoldaVik
         {
             // A throwaway modal form built in code. Only the Add button carries DialogResult.OK,
             // so closing the window any other way adds nothing.
-            Form inputForm = new Form
+            using Form inputForm = new Form
             {
                 Text = "Add Referral",
                 Size = new Size(300, 250),
@@ -262,15 +262,22 @@ namespace SoldaVik
         }
 
         /// <summary>
-        /// Without a file, the current data is kept as it is. Either way, the labels and list are
-        /// rebuilt from it.
+        /// Without a file, or with one that cannot be read, the current data is kept as it is; an
+        /// unreadable file is reported. Either way, the labels and list are rebuilt from it.
         /// </summary>
         private void LoadData()
         {
             if (File.Exists(referralDataFile))
             {
-                // A file containing JSON null gives a fresh empty object rather than null.
-                data = JsonSerializer.Deserialize<ReferralData>(File.ReadAllText(referralDataFile)) ?? new ReferralData();
+                try
+                {
+                    // A file containing JSON null gives a fresh empty object rather than null.
+                    data = JsonSerializer.Deserialize<ReferralData>(File.ReadAllText(referralDataFile)) ?? new ReferralData();
+                }
+                catch (Exception ex) when (ex is JsonException || ex is IOException)
+                {
+                    MessageBox.Show("Could not read the referral data: " + ex.Message);
+                }
             }
 
             codeLabel.Text = "Referral Code: " + (data.ReferralCode ?? "[Not Generated]");

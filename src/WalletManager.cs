@@ -54,17 +54,19 @@ namespace SoldaVik
 
         /// <summary>
         /// The folder is created first because Load writes a fresh file into it when none exists.
+        /// A first load that fails is tried again on first use.
         /// </summary>
         static WalletManager()
         {
             Directory.CreateDirectory(appDataPath);
-            Load();
+            try { Load(); } catch { }
         }
 
         /// <summary>
-        /// A missing file gives an empty ledger that is written to disk at once. An unreadable
-        /// file, or one that deserializes to null, also gives an empty ledger but writes nothing,
-        /// so the old file stays until the next award, spend or transfer saves over it.
+        /// A missing file gives an empty ledger that is written to disk at once, and one that
+        /// deserializes to null gives an empty ledger but writes nothing. An unreadable file, such
+        /// as a locked or damaged one, leaves no ledger at all and the error is thrown, so nothing
+        /// is saved over it; each later use tries to load it again and throws until it can.
         /// </summary>
         public static void Load()
         {
@@ -81,7 +83,8 @@ namespace SoldaVik
             }
             catch
             {
-                _wallet = new WalletData { Users = new Dictionary<string, WalletUser>() };
+                _wallet = null;
+                throw;
             }
         }
 
@@ -98,6 +101,7 @@ namespace SoldaVik
         /// </summary>
         private static WalletUser EnsureUser(string userId)
         {
+            if (_wallet == null) Load();
             if (string.IsNullOrWhiteSpace(userId)) userId = CurrentUserId;
             if (!_wallet.Users.ContainsKey(userId))
             {

@@ -64,6 +64,15 @@ namespace SoldaVik.Tests
             Assert.Equal(25, WalletManager.GetBalanceAt(DateTime.Now, user));
             WalletManager.Load();
             Assert.Equal(25, WalletManager.GetBalance(user));
+
+            // A damaged file is neither replaced by an empty ledger nor saved over; it is read again once whole.
+            string file = Path.Combine(Ui.AppData, "wallet.json"), whole = File.ReadAllText(file), damaged = whole.Substring(0, whole.Length / 2);
+            File.WriteAllText(file, damaged);
+            Assert.ThrowsAny<JsonException>(() => WalletManager.Load());
+            Assert.ThrowsAny<JsonException>(() => WalletManager.AwardPoints(user, 5, "while damaged"));
+            Assert.Equal(damaged, File.ReadAllText(file));
+            File.WriteAllText(file, whole);
+            Assert.Equal(25, WalletManager.GetBalance(user));
         }
 
         [Fact]
@@ -71,7 +80,10 @@ namespace SoldaVik.Tests
         {
             Ui.UseOpenAI();
             var tabs = Ui.Tabs();
+            File.WriteAllText(Path.Combine(Ui.AppData, "referral_data.json"), "{\"ReferralCode\": \"AB");
+            var unreadable = Ui.Answer(Ui.Ok);
             var referral = new Gen_ReferralSystem_UserControl(tabs);
+            Assert.StartsWith("Could not read the referral data", Assert.Single(unreadable));
             Ui.Button(referral, "Generate Code").PerformClick();
             string code = Ui.Get<Label>(referral, "codeLabel").Text.Substring("Referral Code: ".Length);
             Assert.Matches("^[0-9A-F]{8}$", code);

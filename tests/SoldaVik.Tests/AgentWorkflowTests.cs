@@ -64,7 +64,7 @@ namespace SoldaVik.Tests
             Ui.Button(designer, "Add Step").PerformClick();
             steps.SelectedIndex = 0;
             Ui.Button(designer, "Remove Step").PerformClick();
-            Assert.Equal(new[] { "2. Editor: Polish" }, steps.Items.Cast<string>());
+            Assert.Equal(new[] { "1. Editor: Polish" }, steps.Items.Cast<string>());
             Ui.Get<RichTextBox>(designer, "detailsBox").Text = "Ship the launch post.";
             var saved = Ui.Answer(Ui.Ok);
             Ui.Tool(designer, "Save All").PerformClick();
@@ -74,13 +74,19 @@ namespace SoldaVik.Tests
             var reloadedFlows = Ui.Get<ListView>(reloaded, "workflowListView");
             reloadedFlows.Items[0].Selected = true;
             Assert.Equal("Ship the launch post.", Ui.Get<RichTextBox>(reloaded, "detailsBox").Text);
-            Assert.Equal(new[] { "2. Editor: Polish" }, Ui.Get<ListBox>(reloaded, "stepsListBox").Items.Cast<string>());
+            Assert.Equal(new[] { "1. Editor: Polish" }, Ui.Get<ListBox>(reloaded, "stepsListBox").Items.Cast<string>());
 
+            // A second workflow of the same name is deleted alone.
+            Ui.Answer(Ui.Submit("OK", "Launch"));
+            Ui.Tool(reloaded, "New Workflow").PerformClick();
+            reloadedFlows.Items[0].Selected = false;
             Ui.Tool(reloaded, "Delete").PerformClick();
-            Assert.Empty(reloadedFlows.Items);
             Ui.Answer(Ui.Ok);
             Ui.Tool(reloaded, "Save All").PerformClick();
             Ui.Tool(designer, "Load").PerformClick();
+            Assert.Single(flows.Items.Cast<ListViewItem>()).Selected = true;
+            Assert.Equal("Ship the launch post.", Ui.Get<RichTextBox>(designer, "detailsBox").Text);
+            Ui.Tool(designer, "Delete").PerformClick();
             Assert.Empty(flows.Items);
         });
     }
