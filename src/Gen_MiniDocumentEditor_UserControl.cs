@@ -184,7 +184,7 @@ namespace SoldaVik
                 {
                     string path = ofd.FileName;
                     string text = ImportFromDocx(path);
-                    editor.Text = text;
+                    if (text != null) editor.Text = text;
                 }
             }
         }
@@ -248,8 +248,8 @@ namespace SoldaVik
             catch (Exception ex)
             {
                 MessageBox.Show("Error reading .docx: " + ex.Message);
-                // After the error dialog the empty string replaces the editor's contents.
-                return "";
+                // After the error dialog null leaves the editor's contents as they were.
+                return null;
             }
         }
 

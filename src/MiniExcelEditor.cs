@@ -311,8 +311,8 @@ namespace SoldaVik
                 using (StreamWriter w = new StreamWriter(part.GetStream()))
                     doc.Save(w);
 
+                // The package writes its own [Content_Types].xml when it closes.
                 package.CreateRelationship(uri, System.IO.Packaging.TargetMode.Internal, "http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet");
-                package.CreatePart(new Uri("/[Content_Types].xml", UriKind.Relative), "application/xml");
             }
         }
 
@@ -347,10 +347,9 @@ namespace SoldaVik
                                 var v = cell.Element(ns + "v");
                                 var t = cell.Descendants(ns + "t").FirstOrDefault();
 
-                                // Only cells with an f element get a Tag; other cells keep
-                                // whatever Tag the grid already had.
-                                if (f != null)
-                                    grid[cc, rr].Tag = "=" + f.Value;
+                                // Cells with an f element get it as their Tag; other cells lose
+                                // any formula the grid held, so it is not saved with their value.
+                                grid[cc, rr].Tag = f != null ? "=" + f.Value : null;
                                 // The shown value prefers inline-string text, then the cached v,
                                 // then empty.
                                 grid[cc, rr].Value = t?.Value ?? v?.Value ?? "";

@@ -4,7 +4,8 @@
  * text is copied back into the list only by SaveCurrentSlide, which runs before switching, saving
  * or rewriting. Any code that changes the selection therefore first sets currentSlideIndex to -1
  * when the editor no longer belongs to that slide. Decks are written as a minimal pptx with one
- * text run per slide, and read back by collecting every text run of each matching part.
+ * text run per slide, and read back by collecting every text run of each slide part, in the
+ * order the presentation lists them.
  */
 using System;
 using System.Collections.Generic;
@@ -138,6 +139,8 @@ namespace SoldaVik
                     // LoadSelectedSlide does not write the deleted slide's editor text over it.
                     int next = Math.Min(currentSlideIndex, slides.Count - 1);
                     currentSlideIndex = -1;
+                    // The labels after the deleted slide move up one place, so all are numbered again.
+                    for (int i = 0; i < slides.Count; i++) slideList.Items[i] = $"Slide {i + 1}";
                     slideList.SelectedIndex = next;
                 }
                 else
@@ -260,9 +263,15 @@ namespace SoldaVik
             currentSlideIndex = -1;
             using (Package pkg = Package.Open(filePath, FileMode.Open, FileAccess.Read))
             {
-                // Parts are matched by a substring of their URI, so every part whose URI contains
-                // "slide" becomes one entry, in the order GetParts returns them.
-                var parts = pkg.GetParts().Where(p => p.Uri.ToString().Contains("slide"));
+                // The slides are the parts that presentation.xml lists in sldIdLst, in that order,
+                // each found through the presentation part's relationship named by its r:id.
+                XNamespace ns = "http://schemas.openxmlformats.org/presentationml/2006/main";
+                XNamespace rs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+                Uri presUri = PackUriHelper.ResolvePartUri(new Uri("/", UriKind.Relative), pkg.GetRelationshipsByType("http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument").First().TargetUri);
+                PackagePart pres = pkg.GetPart(presUri);
+                XDocument presDoc;
+                using (Stream ps = pres.GetStream()) presDoc = XDocument.Load(ps);
+                var parts = presDoc.Descendants(ns + "sldId").Select(id => pkg.GetPart(PackUriHelper.ResolvePartUri(presUri, pres.GetRelationship((string)id.Attribute(rs + "id")).TargetUri)));
                 foreach (var p in parts)
                 {
                     using (Stream s = p.GetStream())
@@ -344,14 +353,20 @@ namespace SoldaVik
                 return;
             }
 
-            string text = slides[currentSlideIndex];
+            // The slide is kept by index and text, since the user may pick another slide or type
+            // during the request.
+            int index = currentSlideIndex;
+            string text = slides[index];
             string response = await Gen_OpenAIAdapter.CallOpenAIAsync("You are a helpful assistant.", $"Rewrite this PowerPoint slide text for clarity and impact:\n{text}");
             if (string.IsNullOrWhiteSpace(response)) return;
 
-            // The reply replaces the slide text in both the list and the editor, so a later
-            // SaveCurrentSlide keeps it.
-            slides[currentSlideIndex] = response;
-            slideEditor.Text = response;
+            // Edits made to that slide during the request win over a reply written for its old text.
+            SaveCurrentSlide();
+            if (index >= slides.Count || slides[index] != text) return;
+            // The reply replaces that slide's text in the list, and in the editor only while it
+            // still shows that slide, so a later SaveCurrentSlide keeps it.
+            slides[index] = response;
+            if (currentSlideIndex == index) slideEditor.Text = response;
         }
     }
 }

@@ -41,6 +41,12 @@ namespace SoldaVik.Tests
             Ui.Answer(Ui.FileName(path));
             Ui.Tool(doc, "Open").PerformClick();
             Assert.Equal(text, editor.Text.TrimEnd());
+            string junk = NewPath(".docx");
+            File.WriteAllText(junk, "not a package");
+            var error = Ui.Answer(Ui.FileName(junk), Ui.Ok);
+            Ui.Tool(doc, "Open").PerformClick();
+            await Ui.Until(() => error.Count == 2, "the error box");
+            Assert.Equal(text, editor.Text.TrimEnd());
 
             editor.Select(0, 0);
             Ui.Tool(doc, "Summarize").PerformClick();
@@ -68,16 +74,20 @@ namespace SoldaVik.Tests
             string path = NewPath(".xlsx");
             Ui.Answer(Ui.FileName(path), Ui.Ok);
             Ui.Tool(sheet, "Save").PerformClick();
+            using (var zip = new System.IO.Compression.ZipArchive(File.OpenRead(path)))
+                Assert.Single(zip.Entries, e => e.FullName == "[Content_Types].xml");
             Ui.Tool(sheet, "Clear").PerformClick();
             Assert.All(grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).SelectMany(r => r.Cells.Cast<DataGridViewCell>()), c => Assert.True(string.IsNullOrEmpty(c.Value as string) && c.Tag == null));
             Type(grid, "A1", "3");
             Type(grid, "D1", "=A1+E1");
             Assert.Equal("3", Cell(grid, "D1"));
+            Type(grid, "B2", "=A1*2");
             Ui.Answer(Ui.FileName(path));
             Ui.Tool(sheet, "Open").PerformClick();
             Assert.Equal("18", Cell(grid, "C1"));
             Assert.Equal("=SUM(A1:B2)", grid[2, 0].Tag);
             Assert.Equal("6", Cell(grid, "B2"));
+            Assert.Null(grid[1, 1].Tag);
         });
 
         [Fact]
@@ -119,6 +129,9 @@ namespace SoldaVik.Tests
             Ui.Answer(Ui.FileName(path), Ui.Ok);
             Ui.Tool(deck, "Save").PerformClick();
             Ui.Tool(deck, "Delete").PerformClick();
+            using (var pkg = System.IO.Packaging.Package.Open(path, FileMode.Open))
+            using (var layout = new StreamWriter(pkg.CreatePart(new Uri("/ppt/slideLayouts/slideLayout1.xml", UriKind.Relative), "application/xml").GetStream()))
+                layout.Write("<sldLayout xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:t>Layout</a:t></sldLayout>");
             Ui.Answer(Ui.FileName(path));
             Ui.Tool(deck, "Open").PerformClick();
             Assert.Equal(new[] { "Tides rise twice daily", "The moon pulls them" }, slides);
@@ -133,6 +146,12 @@ namespace SoldaVik.Tests
             await Ui.Until(() => slides[1].StartsWith("Stand-in"), "the rewritten slide");
             Assert.Contains("Ends: The moon pulls them", slides[1]);
             Assert.Equal(slides[1], editor.Text);
+            // Picking and editing another slide while the reply is awaited keeps that edit.
+            Ui.Tool(deck, "Rewrite Slide").PerformClick();
+            list.SelectedIndex = 0;
+            editor.Text = "Tides rise twice a day";
+            await Ui.Until(() => slides[1].Contains("Ends: Ends:"), "the second rewrite");
+            Assert.Equal(new[] { "Tides rise twice a day", "Tides rise twice a day" }, new[] { slides[0], editor.Text });
 
             Ui.Answer(Ui.Submit("OK", "Ocean tides"));
             Ui.Tool(deck, "AI Assist").PerformClick();
