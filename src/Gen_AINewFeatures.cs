@@ -132,7 +132,8 @@ namespace SoldaVik
 
         private static string CleanJsResult(string raw)
         {
-            return raw.Trim('"').Replace("\\n", "\n").Replace("\\t", "\t").Replace("\\\"", "\"");
+            // The script result is JSON, so a string is decoded in full; a JSON null gives "".
+            return System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? "";
         }
     }
 }

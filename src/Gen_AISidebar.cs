@@ -174,9 +174,9 @@ namespace SoldaVik
 
         /// <summary>
         /// ExecuteScriptAsync returns the script result as JSON, so the text comes back quoted and
-        /// escaped. The outer quotes are trimmed, and the newline, tab and quote escapes are
-        /// undone. For example, the raw result "Hi\n\"x\"" becomes Hi, a real line break, then "x"
-        /// in quotes. Any failure is returned as an error string in place of page text.
+        /// escaped, and is decoded in full. For example, the raw result "Hi\n\"x\"" becomes Hi, a
+        /// real line break, then "x" in quotes. A failure is shown in the status label and gives
+        /// null, so nothing is sent.
         /// </summary>
         private async Task<string> GetPageTextAsync()
         {
@@ -184,11 +184,12 @@ namespace SoldaVik
             {
                 string js = "document.body.innerText;";
                 string raw = await _webView.ExecuteScriptAsync(js);
-                return raw.Trim('"').Replace("\\n", "\n").Replace("\\t", "\t").Replace("\\\"", "\"");
+                return System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? "";
             }
             catch (Exception ex)
             {
-                return "Error fetching text: " + ex.Message;
+                lblStatus.Text = "❌ Error fetching text: " + ex.Message;
+                return null;
             }
         }
 
@@ -201,6 +202,7 @@ namespace SoldaVik
             lblStatus.Text = "🧠 Summarizing...";
             txtAIOutput.AppendText("\n\n🧠 Summary:\n");
             string text = await GetPageTextAsync();
+            if (text == null) return;
 
             await Gen_AISummarizer.SummarizeAsync(text, (chunk) =>
             {
@@ -219,6 +221,7 @@ namespace SoldaVik
             lblStatus.Text = "💬 Asking...";
             txtAIOutput.AppendText($"\n\n🧍 You: {question}\n🤖 AI: ");
             string text = await GetPageTextAsync();
+            if (text == null) return;
 
             await Gen_AISummarizer.ChatWithPageAsync(question, text, (chunk) =>
             {

@@ -54,10 +54,9 @@ namespace SoldaVik
                 // escaped.
                 string raw = await webView.ExecuteScriptAsync(js);
 
-                // All leading and trailing quote characters are trimmed, then only \n, \t and \"
-                // are unescaped; "\"Hi\\nthere\"" becomes Hi, a line break, there. Other escapes
-                // stay as written.
-                string clean = raw.Trim('"').Replace("\\n", "\n").Replace("\\t", "\t").Replace("\\\"", "\"");
+                // The JSON string is decoded in full; "\"Hi\\nthere\"" becomes Hi, a line break,
+                // there, and a JSON null gives "".
+                string clean = System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? "";
                 return clean;
             }
             catch (Exception ex)

@@ -60,10 +60,15 @@ public class UserControl1 : UserControl
 
     private void Button_Go_Button_Click(object sender, EventArgs e)
     {
-        // The address is used exactly as typed, so a bare host without a scheme makes new Uri
-        // throw.
+        // The address is used exactly as typed; text that is not an absolute address, such as a
+        // bare host without a scheme, is refused in the status bar.
         string url = this.TextBox_URL_TextBox.Text;
-        this.webView21.Source = new Uri(url);
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+        {
+            this.toolStripStatusLabel1.Text = "❌ Not a full address: " + url;
+            return;
+        }
+        this.webView21.Source = uri;
     }
 
     private void Button_Back_Button_Click(object sender, EventArgs e)
@@ -77,12 +82,14 @@ public class UserControl1 : UserControl
     }
 
     /// <summary>
-    /// Removing the page detaches this control from the TabControl without disposing it.
+    /// Removing the page detaches this control from the TabControl, and disposing the page then
+    /// releases it with this control and its browser.
     /// </summary>
     private void Button_Close_Button_Click(object sender, EventArgs e)
     {
         tabControl.Focus();
         tabControl.Controls.Remove(tabPage);
+        tabPage.Dispose();
     }
     private void BUTTON_ZOOM_PLUS_Click(object sender, EventArgs e)
     {
@@ -174,7 +181,7 @@ public class UserControl1 : UserControl
         // When the title is blank, this falls back to the address the tab was opened with, not the
         // current one.
         this.tabPage.Text = string.IsNullOrWhiteSpace(title) ? this.url : title;
-        this.toolStripStatusLabel1.Text = "✅ Loaded: " + title;
+        this.toolStripStatusLabel1.Text = e.IsSuccess ? "✅ Loaded: " + title : "❌ Could not load: " + webView21.Source;
     }
 
     private void webView21_ContentLoading(object sender, CoreWebView2ContentLoadingEventArgs e)
@@ -186,21 +193,32 @@ public class UserControl1 : UserControl
     {
 
     }
+    /// <summary>
+    /// Like pdf_click, any exception, such as a browser core not yet there, ends up in the status
+    /// bar instead of escaping this async void handler.
+    /// </summary>
     private async void BUTTON_SUMMARIZE_Click(object sender, EventArgs e)
     {
-        // Extract DOM text
-        string json = await webView21.CoreWebView2.ExecuteScriptAsync("document.body.innerText");
-        // ExecuteScriptAsync returns the script result as JSON, so the page text arrives as a
-        // quoted, escaped string and must be deserialized back to plain text.
-        string pageText = System.Text.Json.JsonSerializer.Deserialize<string>(json);
+        try
+        {
+            // Extract DOM text
+            string json = await webView21.CoreWebView2.ExecuteScriptAsync("document.body.innerText");
+            // ExecuteScriptAsync returns the script result as JSON, so the page text arrives as a
+            // quoted, escaped string and must be deserialized back to plain text.
+            string pageText = System.Text.Json.JsonSerializer.Deserialize<string>(json);
 
-        toolStripStatusLabel1.Text = "🧠 Summarizing...";
+            toolStripStatusLabel1.Text = "🧠 Summarizing...";
 
-        // The returned text is shown unchanged in the message box below.
-        string summary = await Gen_AISummarizer.SummarizeAsync(pageText, null);
+            // The returned text is shown unchanged in the message box below.
+            string summary = await Gen_AISummarizer.SummarizeAsync(pageText, null);
 
-        toolStripStatusLabel1.Text = "✅ Summary Ready";
-        MessageBox.Show(summary, "AI Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            toolStripStatusLabel1.Text = "✅ Summary Ready";
+            MessageBox.Show(summary, "AI Summary", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        catch (Exception ex)
+        {
+            toolStripStatusLabel1.Text = "❌ Summary error: " + ex.Message;
+        }
     }
     private async void BUTTON_ASK_OPENAI_Click(object sender, EventArgs e)
     {

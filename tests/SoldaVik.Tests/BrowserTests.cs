@@ -82,6 +82,9 @@ namespace SoldaVik.Tests
             await Ui.Until(() => page.Text == "Alpha Page", "back");
             Ui.Button(tab, ">").PerformClick();
             await Ui.Until(() => page.Text == "Bravo Page", "forward");
+            Ui.Get<TextBox>(tab, "TextBox_URL_TextBox").Text = "example.com";
+            Ui.Button(tab, "Go").PerformClick();
+            Assert.Equal("❌ Not a full address: example.com", Status(tab));
 
             Ui.Button(tab, "+").PerformClick();
             Assert.Equal(1.1, tab.WebView.ZoomFactor, 6);
@@ -92,6 +95,7 @@ namespace SoldaVik.Tests
             close.Focus();
             close.PerformClick();
             Assert.Empty(tabs.TabPages);
+            Assert.True(page.IsDisposed && tab.WebView.IsDisposed);
         });
 
         [Fact]
@@ -121,6 +125,11 @@ namespace SoldaVik.Tests
             await Ui.Until(() => boxes.Count == 1, "the summary box");
             Assert.Contains("Ends: Spring tides are strongest.", boxes[0]);
             Assert.Equal("✅ Summary Ready", Status(tab));
+
+            var bare = new UserControl1();
+            Ui.Tabs().Parent.Controls.Add(bare);
+            Ui.Button(bare, "AI Summary").PerformClick();
+            await Ui.Until(() => Status(bare).StartsWith("❌ Summary error", StringComparison.Ordinal), "the error");
         });
 
         [Fact]
