@@ -10,7 +10,7 @@ namespace SoldaVik
     /// </summary>
     public static class Gen_AINewFeatures
     {
-        // ✅ 1. AI summarize current webpage
+        // AI summarize current webpage
         public static async Task SummarizePageAsync(WebView2 webView)
         {
             try
@@ -35,7 +35,7 @@ namespace SoldaVik
             }
         }
 
-        // ✅ 2. AI explain/analyze selected text
+        // AI explain/analyze selected text
         public static async Task ExplainSelectionAsync(WebView2 webView)
         {
             try
@@ -66,7 +66,7 @@ namespace SoldaVik
             }
         }
 
-        // ✅ 3. AI extract info from page
+        // AI extract info from page
         public static async Task AskAIAboutPageAsync(WebView2 webView)
         {
             try

@@ -1,7 +1,7 @@
 using Microsoft.Web.WebView2.WinForms;
 using System;
 using System.Drawing;
-using System.Linq; // ✅ added for Sum, Where, ToList
+using System.Linq;
 using System.Windows.Forms;
 
 namespace SoldaVik
@@ -27,7 +27,7 @@ namespace SoldaVik
 
         public Gen_AIPointsWallet_UserControl() => InitializeComponent();
 
-        // ✅ Constructor used in Form1.cs
+        // Constructor used in Form1.cs
         public Gen_AIPointsWallet_UserControl(TabControl tabControl)
         {
             InitializeComponent();

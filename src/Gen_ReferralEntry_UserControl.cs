@@ -48,7 +48,7 @@ namespace SoldaVik
         {
             InitializeComponent();
 
-            // ✅ Embed in tab properly
+            // Embed in a new tab
             this.tabControl = tabControl;
             tabPage = new TabPage("🎁 Use Referral Code");
             tabPage.BackColor = Color.FromArgb(20, 20, 30);

@@ -19,8 +19,8 @@ namespace SoldaVik
 {
     public class Gen_ReferralSystem_UserControl : UserControl
     {
-        private TabPage tabPage;            // ✅ For embedding into the parent tab control
-        private TabControl tabControl;      // ✅ Parent tab control reference
+        private TabPage tabPage;            // For embedding into the parent tab control
+        private TabControl tabControl;      // Parent tab control reference
         private TabControl innerTabs;       // Inner tab structure
         private string referralDataFile;
         /// <summary>
@@ -44,7 +44,7 @@ namespace SoldaVik
         {
             InitializeComponent();
 
-            // ✅ Embed this control into a new tab in main browser
+            // Embed this control into a new tab in main browser
             tabControl = parentTabControl;
             tabPage = new TabPage("🔗 Referral System");
             tabPage.BackColor = Color.FromArgb(20, 20, 30);
@@ -68,7 +68,7 @@ namespace SoldaVik
                 "BriladexAI", "referral_data.json");
             Directory.CreateDirectory(Path.GetDirectoryName(referralDataFile)!);
 
-            // ✅ Internal Tabs Structure
+            // Internal Tabs Structure
             innerTabs = new TabControl() { Dock = DockStyle.Fill };
             var overviewTab = new TabPage("🏠 Overview");
             var manageTab = new TabPage("📋 Manage Referrals");
@@ -304,7 +304,7 @@ namespace SoldaVik
             // holds one of its two strings.
             var mode = aiModeSelector.SelectedItem.ToString();
 
-            // ✅ Stream output to RichTextBox
+            // Stream output to RichTextBox
             await foreach (var chunk in Gen_AISummarizer.StreamResponseAsync(prompt, mode))
             {
                 aiOutputBox.AppendText(chunk);
@@ -325,7 +325,7 @@ namespace SoldaVik
             // Unlike the analysis prompt, this one serializes the data without indentation.
             string fullPrompt = $"Referral data:\n{JsonSerializer.Serialize(data)}\nUser query: {query}";
 
-            // ✅ Live streaming output
+            // Live streaming output
             await foreach (var chunk in Gen_AISummarizer.StreamResponseAsync(fullPrompt, mode))
             {
                 aiOutputBox.AppendText(chunk);

@@ -129,7 +129,7 @@ public class UserControl1 : UserControl
             CoreWebView2PrintSettings settings =
                 webView21.CoreWebView2.Environment.CreatePrintSettings();
 
-            settings.ShouldPrintBackgrounds = true;       // ✅ includes colors/background
+            settings.ShouldPrintBackgrounds = true;       // includes colors/background
             settings.ShouldPrintHeaderAndFooter = false;  // cleaner output
 
             // --- Determine output path ---
