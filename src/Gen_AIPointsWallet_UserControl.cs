@@ -165,10 +165,10 @@ namespace SoldaVik
                 var earned = txs.Where(t => t.Points > 0).Sum(t => t.Points);
                 var spent = txs.Where(t => t.Points < 0).Sum(t => -t.Points);
 
-                int max = Math.Max(1, Math.Max((int)earned, (int)spent));
+                int max = Math.Max(1, Math.Max(earned, spent));
 
-                int earnedWidth = (int)((double)area.Width * ((double)earned / max));
-                int spentWidth = (int)((double)area.Width * ((double)spent / max));
+                int earnedWidth = (int)(area.Width * ((double)earned / max));
+                int spentWidth = (int)(area.Width * ((double)spent / max));
 
                 // upper bar
                 Rectangle rU = new Rectangle(area.X, area.Y + 10, earnedWidth, (area.Height / 2) - 15);
@@ -321,8 +321,8 @@ namespace SoldaVik
                         t.Date.ToString("yyyy-MM-dd HH:mm"),
                         t.Activity,
                         t.Type,
-                        (t.Points).ToString(),
-                        (bal).ToString()
+                        t.Points.ToString(),
+                        bal.ToString()
                     );
                 }
 

@@ -76,7 +76,7 @@ namespace SoldaVik
             Controls.Add(cmbProvider);
 
             // Output View
-            var tb = new RichTextBox
+            txtAIOutput = new RichTextBox
             {
                 Dock = DockStyle.Fill,
                 ReadOnly = true,
@@ -86,7 +86,6 @@ namespace SoldaVik
                 Font = new Font("Consolas", 9.5f),
                 DetectUrls = true
             };
-            txtAIOutput = tb;
             Controls.Add(txtAIOutput);
 
             // Bottom container
@@ -99,7 +98,7 @@ namespace SoldaVik
             };
 
             // Typing box
-            var ti = new TextBox
+            txtUserInput = new TextBox
             {
                 Multiline = true,
                 Dock = DockStyle.Top,
@@ -110,7 +109,6 @@ namespace SoldaVik
                 BorderStyle = BorderStyle.FixedSingle,
                 PlaceholderText = "Ask about this page..."
             };
-            txtUserInput = ti;
             bottomPanel.Controls.Add(txtUserInput);
 
             // Buttons grouped in a flow layout
@@ -182,8 +180,7 @@ namespace SoldaVik
         {
             try
             {
-                string js = "document.body.innerText;";
-                string raw = await _webView.ExecuteScriptAsync(js);
+                string raw = await _webView.ExecuteScriptAsync("document.body.innerText;");
                 return System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? "";
             }
             catch (Exception ex)

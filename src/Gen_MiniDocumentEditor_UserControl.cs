@@ -167,10 +167,9 @@ namespace SoldaVik
             {
                 if (sd.ShowDialog() == DialogResult.OK)
                 {
-                    string path = sd.FileName;
                     // Only the plain Text is passed, so bold, italic, fonts and colours are not
                     // written.
-                    ExportToDocx(editor.Text, path);
+                    ExportToDocx(editor.Text, sd.FileName);
                     MessageBox.Show("Document saved successfully!", "Briladex Editor", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
@@ -182,8 +181,7 @@ namespace SoldaVik
             {
                 if (ofd.ShowDialog() == DialogResult.OK)
                 {
-                    string path = ofd.FileName;
-                    string text = ImportFromDocx(path);
+                    string text = ImportFromDocx(ofd.FileName);
                     if (text != null) editor.Text = text;
                 }
             }
@@ -196,8 +194,7 @@ namespace SoldaVik
             if (File.Exists(filePath)) File.Delete(filePath);
             using (Package package = Package.Open(filePath, FileMode.Create))
             {
-                string uri = "/word/document.xml";
-                var partUri = new Uri(uri, UriKind.Relative);
+                var partUri = new Uri("/word/document.xml", UriKind.Relative);
                 var part = package.CreatePart(partUri, "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml");
 
                 XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";

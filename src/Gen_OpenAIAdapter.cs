@@ -36,7 +36,7 @@ namespace SoldaVik
             // The question comes first and the page text follows under a label; the whole text is
             // sent, however long.
             string response = await CallOpenAIAsync(
-                $"You are a helpful web assistant. Answer based only on the provided webpage text.",
+                "You are a helpful web assistant. Answer based only on the provided webpage text.",
                 userQuestion + "\n\nWebpage Text:\n" + pageText);
 
             // An empty reply means an error was already shown.
@@ -48,16 +48,13 @@ namespace SoldaVik
         {
             try
             {
-                // JavaScript to extract visible text
-                string js = "document.body.innerText;";
-                // ExecuteScriptAsync returns the result as JSON, so a string arrives quoted and
-                // escaped.
-                string raw = await webView.ExecuteScriptAsync(js);
+                // JavaScript to extract visible text. ExecuteScriptAsync returns the result as
+                // JSON, so a string arrives quoted and escaped.
+                string raw = await webView.ExecuteScriptAsync("document.body.innerText;");
 
                 // The JSON string is decoded in full; "\"Hi\\nthere\"" becomes Hi, a line break,
                 // there, and a JSON null gives "".
-                string clean = System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? "";
-                return clean;
+                return System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? "";
             }
             catch (Exception ex)
             {

@@ -118,8 +118,7 @@ namespace SoldaVik
                 cell.Tag = value; // store raw formula
                 try
                 {
-                    object result = EvaluateFormula(value.Substring(1));
-                    cell.Value = result;
+                    cell.Value = EvaluateFormula(value.Substring(1));
                 }
                 catch
                 {
@@ -260,8 +259,7 @@ namespace SoldaVik
             using (var package = System.IO.Packaging.Package.Open(filePath, FileMode.Create))
             {
                 // Only one worksheet part is written, at the same URI that ImportFromXlsx reads.
-                string worksheetUri = "/xl/worksheets/sheet1.xml";
-                Uri uri = new Uri(worksheetUri, UriKind.Relative);
+                Uri uri = new Uri("/xl/worksheets/sheet1.xml", UriKind.Relative);
 
                 var part = package.CreatePart(uri, "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml");
 
