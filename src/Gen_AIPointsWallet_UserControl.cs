@@ -18,7 +18,7 @@ namespace SoldaVik
         private Button btnRefresh;
         private DataGridView dgvLedger;
         private Panel analyticsPanel;
-        private Label lblEarnedTotal, lblSpentTotal, lblPending;
+        private Label lblEarnedTotal, lblSpentTotal, lblAvailable;
 
         private TabPage tabPage;
         private TabControl tabControl;
@@ -121,14 +121,14 @@ namespace SoldaVik
             analyticsPanel = new Panel { Dock = DockStyle.Right, Width = 320, Padding = new Padding(10) };
             lblEarnedTotal = new Label { Text = "Earned (30d): 0", ForeColor = Color.LightGreen, Dock = DockStyle.Top, Height = 20 };
             lblSpentTotal = new Label { Text = "Spent (30d): 0", ForeColor = Color.Orange, Dock = DockStyle.Top, Height = 20 };
-            lblPending = new Label { Text = "Balance: 0", ForeColor = Color.LightBlue, Dock = DockStyle.Top, Height = 20 };
+            lblAvailable = new Label { Text = "Balance: 0", ForeColor = Color.LightBlue, Dock = DockStyle.Top, Height = 20 };
 
             // Mini bar chart panel
             var chartPanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(12, 12, 14) };
             chartPanel.Paint += MiniBar_Paint; // simple GDI bar chart
 
             analyticsPanel.Controls.Add(chartPanel);
-            analyticsPanel.Controls.Add(lblPending);
+            analyticsPanel.Controls.Add(lblAvailable);
             analyticsPanel.Controls.Add(lblSpentTotal);
             analyticsPanel.Controls.Add(lblEarnedTotal);
 
@@ -171,11 +171,11 @@ namespace SoldaVik
                 int spentWidth = (int)(area.Width * ((double)spent / max));
 
                 // upper bar
-                Rectangle rU = new Rectangle(area.X, area.Y + 10, earnedWidth, (area.Height / 2) - 15);
-                using (var b = new SolidBrush(Color.FromArgb(60, 200, 150))) g.FillRectangle(b, rU);
+                Rectangle earnedBar = new Rectangle(area.X, area.Y + 10, earnedWidth, (area.Height / 2) - 15);
+                using (var b = new SolidBrush(Color.FromArgb(60, 200, 150))) g.FillRectangle(b, earnedBar);
 
-                Rectangle rL = new Rectangle(area.X, area.Y + (area.Height / 2) + 5, spentWidth, (area.Height / 2) - 15);
-                using (var b2 = new SolidBrush(Color.FromArgb(220, 150, 80))) g.FillRectangle(b2, rL);
+                Rectangle spentBar = new Rectangle(area.X, area.Y + (area.Height / 2) + 5, spentWidth, (area.Height / 2) - 15);
+                using (var b2 = new SolidBrush(Color.FromArgb(220, 150, 80))) g.FillRectangle(b2, spentBar);
 
                 // frame
                 using (var p = new Pen(Color.FromArgb(40, 40, 50)))
@@ -331,7 +331,7 @@ namespace SoldaVik
                 var spent = txs30.Where(t => t.Points < 0).Sum(t => -t.Points);
                 lblEarnedTotal.Text = $"Earned (30d): {earned:N0}";
                 lblSpentTotal.Text = $"Spent (30d): {spent:N0}";
-                lblPending.Text = $"Available: {WalletManager.GetBalance(currentUserId):N0}";
+                lblAvailable.Text = $"Available: {WalletManager.GetBalance(currentUserId):N0}";
 
                 analyticsPanel.Invalidate(true);
             }

@@ -112,7 +112,7 @@ namespace SoldaVik
             bottomPanel.Controls.Add(txtUserInput);
 
             // Buttons grouped in a flow layout
-            var tp = new FlowLayoutPanel
+            var buttonPanel = new FlowLayoutPanel
             {
                 Dock = DockStyle.Bottom,
                 Height = 46,
@@ -124,13 +124,13 @@ namespace SoldaVik
             btnSummarize = CreateModernButton("🧠 Summarize", Color.FromArgb(0, 200, 200));
             // The handlers are async lambdas, so the UI keeps responding while a request streams.
             btnSummarize.Click += async (s, e) => await SummarizePageAsync();
-            tp.Controls.Add(btnSummarize);
+            buttonPanel.Controls.Add(btnSummarize);
 
             btnAsk = CreateModernButton("💬 Ask", Color.FromArgb(0, 150, 255));
             btnAsk.Click += async (s, e) => await AskAboutPageAsync();
-            tp.Controls.Add(btnAsk);
+            buttonPanel.Controls.Add(btnAsk);
 
-            bottomPanel.Controls.Add(tp);
+            bottomPanel.Controls.Add(buttonPanel);
 
             // Status bar, centered
             lblStatus = new Label

@@ -158,8 +158,8 @@ namespace SoldaVik
                 {
                     for (int r = 19; r >= 0; r--)
                     {
-                        var colLetter = $"{(char)('A' + c)}{r + 1}";
-                        expr = expr.Replace(colLetter, GetCellValue(colLetter));
+                        var cellAddress = $"{(char)('A' + c)}{r + 1}";
+                        expr = expr.Replace(cellAddress, GetCellValue(cellAddress));
                     }
                 }
 
